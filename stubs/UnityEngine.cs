@@ -45,7 +45,6 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
         F8 = 289,
         F9 = 290,
     }
