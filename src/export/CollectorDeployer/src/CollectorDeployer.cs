@@ -399,8 +399,8 @@ namespace CollectorDeployer
         static void ReturnItem(Player player, int itemId, int count, int inc)
         {
             if (itemId <= 0 || count <= 0) return;
-            int remains = player.TryAddItemToPackage(itemId, count, inc, true, 0, false);
-            UIItemup.Up(itemId, remains);
+            int added = player.TryAddItemToPackage(itemId, count, inc, true, 0, false);
+            UIItemup.Up(itemId, added);
         }
 
         static bool TryGetStation(PlanetFactory factory, int entityId, out StationComponent station)
@@ -496,9 +496,9 @@ namespace CollectorDeployer
             if (desc.workEnergyPerTick <= 0f) return true;
             if (planet.gasItems == null || planet.gasItems.Length == 0) return false;
             if (planet.gasTotalHeat == 0d) return true;
-            double workEnergyPerTick = desc.stationCollectSpeed * planet.gasTotalHeat;
-            if (workEnergyPerTick == 0d) return false;
-            return 1d - desc.workEnergyPerTick / (workEnergyPerTick * 0.016666666666666666) > 0d;
+            double collectedHeat = desc.stationCollectSpeed * planet.gasTotalHeat;
+            if (collectedHeat == 0d) return false;
+            return 1d - desc.workEnergyPerTick / (collectedHeat * 0.016666666666666666) > 0d;
         }
 
         // ---------- 现有站点 ----------
@@ -558,14 +558,14 @@ namespace CollectorDeployer
             PlanetGrid grid = planet.aux != null ? planet.aux.mainGrid : null;
             int segment = grid != null ? grid.segment : (int)(planet.radius / 4f + 0.1f) * 4;
             int gridPoints = PlanetGrid.DetermineLongitudeSegmentCount(0, segment) * 5;
-            bool grid40 = gridPoints > 0 && gridPoints % CollectorCount == 0;
-            int phaseCount = grid40 ? gridPoints / CollectorCount : 1;
+            bool alignedToGrid = gridPoints > 0 && gridPoints % CollectorCount == 0;
+            int phaseCount = alignedToGrid ? gridPoints / CollectorCount : 1;
 
             List<Vector3> best = null;
             int bestMatches = -1;
             for (int phase = 0; phase < phaseCount; phase++)
             {
-                List<Vector3> targets = ComputeTargets(planet, grid, gridPoints, grid40, phase);
+                List<Vector3> targets = ComputeTargets(planet, grid, gridPoints, alignedToGrid, phase);
                 int matches = CountMatches(targets, existing);
                 if (matches <= bestMatches) continue;
                 best = targets;
