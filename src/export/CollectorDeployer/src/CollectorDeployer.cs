@@ -7,7 +7,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using Language = Localization;
 
 namespace CollectorDeployer
 {
@@ -73,7 +72,7 @@ namespace CollectorDeployer
         {
             _dialogOpen = true;
             UIMessageBox.Show(title, message,
-                Language.Translate("否"), Language.Translate("是"),
+                Localization.Translate("否"), Localization.Translate("是"),
                 UIMessageBox.WARNING,
                 new UIMessageBox.Response(() => { _dialogOpen = false; }),
                 new UIMessageBox.Response(() =>
@@ -583,7 +582,7 @@ namespace CollectorDeployer
             for (int k = 0; k < CollectorCount; k++)
             {
                 // 格点数能被 40 整除时取等间隔的格点,否则把赤道均分成 40 份
-                float ang = alignedToGrid ? (phase + k * step) * 6.2831855f / gridPoints : k * 6.2831855f / 40f;
+                float ang = alignedToGrid ? (phase + k * step) * 6.2831855f / gridPoints : k * 6.2831855f / CollectorCount;
                 Vector3 pos = grid != null ? grid.SnapTo(ang, 0f) : new Vector3(Mathf.Sin(ang), 0f, -Mathf.Cos(ang));
                 pos.y = 0f;
                 result.Add(pos.normalized * height);
